@@ -146,10 +146,11 @@ public static class Host
         for (int i = 0; i < predictions.transform.childCount; i++)
         {
             var box = predictions.transform.GetChild(i).GetComponent<BoxUI>();
-            float col = box == null ? -1 : (box.GetComponent<RectTransform>().anchoredPosition.x - left) / size;
+            float x = box == null ? -1 : (box.GetComponent<RectTransform>().anchoredPosition.x - left) / size;
+            int col = Mathf.RoundToInt(x);
             // A box still sliding in is not over a column yet.
-            if (col >= 0 && col == Mathf.RoundToInt(col) && col < Field.N_COLS)
-                top[(int)col] = TypeOf(box);
+            if (Mathf.Abs(x - col) < 0.01f && col >= 0 && col < Field.N_COLS)
+                top[col] = TypeOf(box);
         }
         screen.Append("next  ").Append(top).AppendLine();
         for (int row = Field.N_ROWS - 1; row >= 0; row--)
