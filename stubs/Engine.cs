@@ -201,6 +201,8 @@ namespace UnityEngine
                 if (due.target != null)
                     due.target.Call(due.method);
             }
+            // The scene is swapped before the due destroys, so a duplicate singleton that destroys
+            // itself in Awake while the new scene is built is gone before its Start.
             if (sceneToLoad >= 0)
             {
                 int scene = sceneToLoad;

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace DG.Tweening
 {
-    public enum LoopType { Restart, Yoyo }
+    public enum LoopType { Yoyo }
 
     public class Tween { }
 
