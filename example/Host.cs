@@ -13,6 +13,7 @@ using UnityEngine.UI;
 
 public static class Host
 {
+    const string Usage = "Commands: click NAME, drag ROW COL up|down|left|right, wait SECONDS, quit\n";
     static string prefsPath;
 
     static readonly Dictionary<string, Vector2> directions = new Dictionary<string, Vector2>
@@ -63,12 +64,12 @@ public static class Host
                     Wait(float.Parse(words[1], CultureInfo.InvariantCulture));
                     return Screen();
                 default:
-                    return "Commands: click NAME, drag ROW COL up|down|left|right, wait SECONDS, quit\n";
+                    return Usage;
             }
         }
         catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is KeyNotFoundException)
         {
-            return "Commands: click NAME, drag ROW COL up|down|left|right, wait SECONDS, quit\n";
+            return Usage;
         }
         Wait(3);
         return said + Screen();
