@@ -338,6 +338,7 @@ public class FieldUI : MonoBehaviour {
     /// AbortErase.
     /// </summary>
     public void Clear() {
+        AbortFall();
         // Erase all boxes.
         for (int r = 0; r < 9; r++) {
             for (int c = 0; c < 7; c++) {
@@ -392,6 +393,7 @@ public class FieldUI : MonoBehaviour {
             rt.RotateAround(rt.transform.position, Vector3.forward, 90);
         }
 
+        hintObject.GetComponent<Image>().DOKill();
         hintObject.GetComponent<Image>().color = Color.white;
         // Fades between full and 0.2 alpha forever; HideHint kills this tween.
         hintObject.GetComponent<Image>().DOFade(0.2f, 0.7f).SetLoops(-1, LoopType.Yoyo);

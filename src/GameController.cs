@@ -474,8 +474,8 @@ public class GameController : MonoBehaviour {
             case State.TryErasure: {
                     var erasures = field.EraseGroups();
                     if (erasures.Count == 0) { // no removals, the cycle is over
-                        // scoreCycle is reset to zero when a move or drop starts, so this removes
-                        // from the count exactly the boxes erased during this cycle.
+                        // scoreCycle is reset to zero when a move, drop or continue starts, so this
+                        // removes from the count exactly the boxes erased during this cycle.
                         scoreManager.deltaCount(-scoreCycle, field.NumBoxes()); // remove all scoreCycle boxes
                         gameBoxCount += scoreCycle;
                         // A player move's cycle ends the turn; a drop cycle goes on to choose the
@@ -774,6 +774,7 @@ public class GameController : MonoBehaviour {
             // Top boxes are erased to make room, then the normal erasure cycle resumes the turn.
             var continuedErases = field.EraseTop();
             fieldUI.Erase(continuedErases);
+            scoreCycle = 0;
             switchState(State.Erasure);
 
             continueUsed = true;

@@ -78,9 +78,9 @@ public class PredictionUI : MonoBehaviour
             RemovePrediction(dst);
         }
 
-        // An existing box moves only from columns 1 to 6. In every other case a new box is spawned
+        // An existing box moves from columns 0 to 6. In every other case a new box is spawned
         // at src's x and slides to dst.
-        if (src > 0 && src < 7 && next[src] != null)
+        if (src >= 0 && src < 7 && next[src] != null)
         {
             if (src != dst)
             {

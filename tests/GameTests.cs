@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -16,6 +17,12 @@ public class GameTests : HostTest
     // Column 0 is full and a prediction of type 0 waits over it; score 7 from 3 boxes, best 9.
     static readonly string[] EndingGame = new[] { "gameTutorial=1", "playOn=1", "gameState=16", "gameScore=7", "gameBoxes=3", "bestScore=9", "predictionsLine=1000000" }
         .Concat(Enumerable.Range(0, Field.N_ROWS).Select(row => "gameFieldLine" + row + "=" + (row % 2 + 1) + "000000")).ToArray();
+
+    // LineOfFourGame's line beside a full column 6 that a prediction waits over.
+    static readonly string[] LineThenEndGame = new[] { "gameTutorial=1", "playOn=1", "gameState=7", "predictionsLine=0000001" }
+        .Concat(Enumerable.Range(0, Field.N_ROWS).Select(row => "gameFieldLine" + row + "=" + (row == 0 ? "112130" : row == 1 ? "001000" : "000000") + (row % 2 + 1))).ToArray();
+
+    static T Find<T>() where T : Component => PlayerLoop.Objects.Select(o => o.GetComponent<T>()).First(c => c != null);
 
     [Fact]
     public void G1_PredictedBoxesDropIntoTheirColumns()
@@ -37,6 +44,14 @@ public class GameTests : HostTest
                 Assert.Equal(next[c], Row(screen, 1)[c] == '.' ? Row(screen, 0)[c] : Row(screen, 1)[c]);
         }
         Assert.Equal(".......", Row(screen, 2));
+
+        // Adding to slot 0 twice keeps one box there; none is left behind.
+        var predictions = Find<PredictionUI>();
+        predictions.ResetPredictions();
+        predictions.AddAnim(0, 0, 1);
+        predictions.AddAnim(0, 0, 1);
+        predictions.ResetPredictions();
+        Assert.Equal(".......", Row(Run("wait 0.1"), "next"));
     }
 
     [Fact]
@@ -140,6 +155,14 @@ public class GameTests : HostTest
         int ads = Regex.Matches(Output, "Ad played").Count;
         Assert.DoesNotContain("End panel", Run("click BTTN_Main"));
         Assert.Equal(ads, Regex.Matches(Output, "Ad played").Count);
+        Host.Quit();
+
+        // The boxes of the line before the end are counted once.
+        Start(LineThenEndGame);
+        Run("click Play");
+        Assert.Contains("Bx_SCORE: \"0004\"", Run("drag 1 2 down"));
+        Run("click BTTN_Main");
+        Assert.Equal(4, PlayerPrefs.GetInt("gameBoxes", 0));
     }
 
     [Fact]
@@ -152,6 +175,13 @@ public class GameTests : HostTest
         Assert.Contains("Score: \"0000\"", screen);
         Assert.Equal(".......", Row(screen, 8));
         Assert.InRange(Row(screen, 0).Count(c => c != '.'), 3, 4);
+
+        // A clear in the middle of a fall ends the fall.
+        var fieldUI = Find<FieldUI>();
+        fieldUI.PredictionFall(new List<Box> { new Box { Row = 8, Col = 0, Type = 0 } });
+        fieldUI.Clear();
+        Run("wait 1");
+        Assert.False(fieldUI.StillFalling());
 
         Run("click Pause");
         Assert.Contains("Best score: \"0009\"", Run("click Menu"));
