@@ -126,7 +126,7 @@ public static class Host
         return string.Empty;
     }
 
-    static T Active<T>() where T : Component => PlayerLoop.Objects.Where(o => o.activeInHierarchy).Select(o => o.GetComponent<T>()).FirstOrDefault(c => c != null);
+    public static T Active<T>() where T : Component => PlayerLoop.Objects.Where(o => o.activeInHierarchy).Select(o => o.GetComponent<T>()).FirstOrDefault(c => c != null);
 
     /// <summary>
     /// A line for each active object that shows a Text, Button, Toggle or Image, then the

@@ -22,8 +22,6 @@ public class GameTests : HostTest
     static readonly string[] LineThenEndGame = new[] { "gameTutorial=1", "playOn=1", "gameState=7", "predictionsLine=0000001" }
         .Concat(Enumerable.Range(0, Field.N_ROWS).Select(row => "gameFieldLine" + row + "=" + (row == 0 ? "112130" : row == 1 ? "001000" : "000000") + (row % 2 + 1))).ToArray();
 
-    static T Find<T>() where T : Component => PlayerLoop.Objects.Select(o => o.GetComponent<T>()).First(c => c != null);
-
     [Fact]
     public void G1_PredictedBoxesDropIntoTheirColumns()
     {
@@ -46,7 +44,7 @@ public class GameTests : HostTest
         Assert.Equal(".......", Row(screen, 2));
 
         // Adding to slot 0 twice keeps one box there; none is left behind.
-        var predictions = Find<PredictionUI>();
+        var predictions = Host.Active<PredictionUI>();
         predictions.ResetPredictions();
         predictions.AddAnim(0, 0, 1);
         predictions.AddAnim(0, 0, 1);
@@ -177,7 +175,7 @@ public class GameTests : HostTest
         Assert.InRange(Row(screen, 0).Count(c => c != '.'), 3, 4);
 
         // A clear in the middle of a fall ends the fall.
-        var fieldUI = Find<FieldUI>();
+        var fieldUI = Host.Active<FieldUI>();
         fieldUI.PredictionFall(new List<Box> { new Box { Row = 8, Col = 0, Type = 0 } });
         fieldUI.Clear();
         Run("wait 1");
