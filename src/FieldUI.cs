@@ -77,7 +77,7 @@ public class FieldUI : MonoBehaviour {
 
     public BoxUI Add(int row, int col, int type) {
         // Create box instance.
-        GameObject go = (GameObject)Instantiate(boxPrefab);
+        GameObject go = Instantiate(boxPrefab);
         RectTransform rt = go.GetComponent<RectTransform>();
         // Set the box's parent and specify its transform.
         rt.SetParent(transform, false);
@@ -259,7 +259,7 @@ public class FieldUI : MonoBehaviour {
             this.boxes[box.Row, box.Col] = null;
 
             // Add the implosion / explosion effect.
-            GameObject particlesObj = (GameObject)Instantiate(eraseParticles);
+            GameObject particlesObj = Instantiate(eraseParticles);
             RectTransform particlesRT = particlesObj.GetComponent<RectTransform>();
             // Particles are parented to the box, so destroying the box after CONST_ERASE_TIME also
             // removes them.
@@ -359,7 +359,7 @@ public class FieldUI : MonoBehaviour {
      * Shows the bonus text over the given position.
      */
     public void AddBonusText(float row, float col, int score) {
-        GameObject bonusTextObj = (GameObject)Instantiate(groupBonusPrefab);
+        GameObject bonusTextObj = Instantiate(groupBonusPrefab);
         RectTransform bonusTextRT = bonusTextObj.GetComponent<RectTransform>();
         bonusTextRT.SetParent(transform, false);
         // Center in the middle of the target location.
@@ -421,7 +421,7 @@ public class FieldUI : MonoBehaviour {
         // Only one finger is shown at a time; any earlier one is removed first.
         HideFinger();
 
-        fingerInstance = (GameObject)Instantiate(fingerPrefab);
+        fingerInstance = Instantiate(fingerPrefab);
 
         RectTransform rt = fingerInstance.GetComponent<RectTransform>();
         rt.SetParent(transform, false);
@@ -460,7 +460,7 @@ public class FieldUI : MonoBehaviour {
         HideGameEnd();
 
         Debug.Log("Showing end game prefab: " + final);
-        gameEndInstance = (GameObject)Instantiate(final ? gameEndPrefabFinal : gameEndPrefabContinue);
+        gameEndInstance = Instantiate(final ? gameEndPrefabFinal : gameEndPrefabContinue);
 
         RectTransform rt = gameEndInstance.GetComponent<RectTransform>();
         rt.SetParent(transform, false);
