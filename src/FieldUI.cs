@@ -18,7 +18,7 @@ public class FieldUI : MonoBehaviour {
 
     float gapy;
 
-    BoxUI[,] boxes = new BoxUI[9, 7];
+    BoxUI[,] boxes = new BoxUI[Field.N_ROWS, Field.N_COLS];
 
     float size;
     Vector2 sizeVector;
@@ -56,14 +56,14 @@ public class FieldUI : MonoBehaviour {
         parentx = parentRect.rect.xMin;
         parenty = parentRect.rect.yMin;
         // Calculate box's physical size.
-        size = Mathf.Min(parentSize.x / 7, parentSize.y / 9);
+        size = Mathf.Min(parentSize.x / Field.N_COLS, parentSize.y / Field.N_ROWS);
         sizeVector = new Vector2(size, size);
         // Calculate offset of origins.
-        startx = (parentRect.rect.width - 7 * size) / 2;
+        startx = (parentRect.rect.width - Field.N_COLS * size) / 2;
         starty = 0;
 
         // Leftover height above the grid, since rows start at the bottom (starty is 0).
-        gapy = parentSize.y - 9 * size;
+        gapy = parentSize.y - Field.N_ROWS * size;
 
         // Scales the hint's prefab size so it grows with the box size.
         hintObject.GetComponent<RectTransform>().sizeDelta *= size * 1.5f;
@@ -210,7 +210,7 @@ public class FieldUI : MonoBehaviour {
             source.Col = box.Col;
             // New boxes start one row above the top (row 9 is outside the 0..8 grid), so Add does
             // not store them and they are stored by destination below.
-            source.Row = 9;
+            source.Row = Field.N_ROWS;
             Vector2 pos = GetPos(source.Row, source.Col);
             // The spare vertical space above the grid is added so new boxes start from the very
             // top edge of the panel.
@@ -340,8 +340,8 @@ public class FieldUI : MonoBehaviour {
     public void Clear() {
         AbortFall();
         // Erase all boxes.
-        for (int r = 0; r < 9; r++) {
-            for (int c = 0; c < 7; c++) {
+        for (int r = 0; r < Field.N_ROWS; r++) {
+            for (int c = 0; c < Field.N_COLS; c++) {
                 if (boxes[r, c] != null) {
                     Destroy(boxes[r, c].gameObject);
                     boxes[r, c] = null;
@@ -478,9 +478,9 @@ public class FieldUI : MonoBehaviour {
 
     public void HideAllBonuses()
     {
-        for (int r = 0; r < 9; r++)
+        for (int r = 0; r < Field.N_ROWS; r++)
         {
-            for (int c = 0; c < 7; c++)
+            for (int c = 0; c < Field.N_COLS; c++)
             {
                 if (boxes[r, c] != null)
                 {

@@ -75,7 +75,7 @@ public class GameController : MonoBehaviour {
     }
     Drag dragState;
     Field field = new Field();
-    private int[] currentTop = new int[7];
+    private int[] currentTop = new int[Field.N_COLS];
     ScoreManager scoreManager = new ScoreManager();
 
     // for tutorial

@@ -13,8 +13,8 @@ public class PredictionUI : MonoBehaviour
     /// Both arrays hold one slot per column, indexes 0 to 6. origin[i] is the column the box in
     /// slot i slides from.
     /// </summary>
-    BoxUI[] next = new BoxUI[7];
-    int[] origin = new int[7];
+    BoxUI[] next = new BoxUI[Field.N_COLS];
+    int[] origin = new int[Field.N_COLS];
 
     float beltsBorder;
     float bottomBeltStartX;
@@ -53,7 +53,7 @@ public class PredictionUI : MonoBehaviour
 
     public void ResetPredictions()
     {
-        for (int i = 0; i < 7; i++)
+        for (int i = 0; i < Field.N_COLS; i++)
         {
             RemovePrediction(i);
         }
@@ -80,7 +80,7 @@ public class PredictionUI : MonoBehaviour
 
         // An existing box moves from columns 0 to 6. In every other case a new box is spawned
         // at src's x and slides to dst.
-        if (src >= 0 && src < 7 && next[src] != null)
+        if (src >= 0 && src < Field.N_COLS && next[src] != null)
         {
             if (src != dst)
             {
