@@ -135,11 +135,11 @@ public class GameController : MonoBehaviour {
             State savedState = (State)PlayerPrefs.GetInt(GAME_STATE_KEY, 0);
             // A missing line defaults to all '0', which decodes to -1 (empty) in every column.
             string defaultLine = new string('0', Field.N_COLS); // 0 means empty
-            string predit = PlayerPrefs.GetString(PREDICTIONS_KEY, defaultLine);
+            string predictionLine = PlayerPrefs.GetString(PREDICTIONS_KEY, defaultLine);
             for (int i = 0; i < Field.N_COLS; i++) {
                 // The string must hold at least N_COLS characters or indexing throws; the save
                 // writer always emits exactly one digit per column.
-                currentTop[i] = predit[i] - '0' - 1;
+                currentTop[i] = predictionLine[i] - '0' - 1;
             }
             for (int line = 0; line < Field.N_ROWS; line++) {
                 string str = PlayerPrefs.GetString(GAME_FIELD_KEY + line, defaultLine);

@@ -108,12 +108,12 @@ public class ScoreManager
 
             // A count is split into a high and a low byte. For example, 300 becomes 1 and 44.
             // Counts above 65535 lose their high bits when cast to a byte.
-            int value_n = kv.Value / 256;
-            int value_m = kv.Value % 256;
+            int value_high = kv.Value / 256;
+            int value_low = kv.Value % 256;
 
             bytes[index++] = (byte)key;
-            bytes[index++] = (byte)value_n;
-            bytes[index++] = (byte)value_m;
+            bytes[index++] = (byte)value_high;
+            bytes[index++] = (byte)value_low;
         }
 
         // Byte 0 holds a random salt, and every later byte is XORed with it.
@@ -150,9 +150,9 @@ public class ScoreManager
                 {
                     key -= 256;
                 }
-                int value_n = bytes[i * 3 + 1 + 1] ^ bytes[0];
-                int value_m = bytes[i * 3 + 2 + 1] ^ bytes[0];
-                counts.Add(key, value_n * 256 + value_m);
+                int value_high = bytes[i * 3 + 1 + 1] ^ bytes[0];
+                int value_low = bytes[i * 3 + 2 + 1] ^ bytes[0];
+                counts.Add(key, value_high * 256 + value_low);
             }
         }
     }
