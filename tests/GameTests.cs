@@ -6,8 +6,7 @@ using UnityEngine.Purchasing.Security;
 using Xunit;
 
 /// <summary>
-/// The game's jobs, G1 to G10 of JOBS.md. A saved game in the prefs sets up a board where a job
-/// needs one.
+/// The game's jobs. A saved game in the prefs sets up a board where a job needs one.
 /// </summary>
 public class GameTests : HostTest
 {
@@ -23,7 +22,7 @@ public class GameTests : HostTest
         .Concat(Enumerable.Range(0, Field.N_ROWS).Select(row => "gameFieldLine" + row + "=" + (row == 0 ? "112130" : row == 1 ? "001000" : "000000") + (row % 2 + 1))).ToArray();
 
     [Fact]
-    public void G1_PredictedBoxesDropIntoTheirColumns()
+    public void PredictedBoxesDropIntoTheirColumns()
     {
         Start("gameTutorial=1");
         var screen = Run("click Play");
@@ -53,7 +52,7 @@ public class GameTests : HostTest
     }
 
     [Fact]
-    public void G2_AMoveClearsALineAndScores()
+    public void AMoveClearsALineAndScores()
     {
         Start(LineOfFourGame);
         var screen = Run("click Play");
@@ -75,7 +74,7 @@ public class GameTests : HostTest
     }
 
     [Fact]
-    public void G3_TheTutorialAllowsOnlyTheHintedMoves()
+    public void TheTutorialAllowsOnlyTheHintedMoves()
     {
         Start();
         var screen = Run("click Play");
@@ -99,7 +98,7 @@ public class GameTests : HostTest
     }
 
     [Fact]
-    public void G4_ASavedGameResumesAfterARestart()
+    public void ASavedGameResumesAfterARestart()
     {
         Start();
         Run("click Play");
@@ -114,7 +113,7 @@ public class GameTests : HostTest
     }
 
     [Fact]
-    public void G5_AFullColumnEndsTheGame()
+    public void AFullColumnEndsTheGame()
     {
         Start(EndingGame);
         var screen = Run("click Play");
@@ -135,7 +134,7 @@ public class GameTests : HostTest
     }
 
     [Fact]
-    public void G6_ContinueErasesTheTopRowOnce()
+    public void ContinueErasesTheTopRowOnce()
     {
         Start(EndingGame);
         Run("click Play");
@@ -164,7 +163,7 @@ public class GameTests : HostTest
     }
 
     [Fact]
-    public void G7_RestartStartsANewRoundAndMenuGoesBack()
+    public void RestartStartsANewRoundAndMenuGoesBack()
     {
         Start(EndingGame);
         Run("click Play");
@@ -186,7 +185,7 @@ public class GameTests : HostTest
     }
 
     [Fact]
-    public void G8_PauseStopsDrags()
+    public void PauseStopsDrags()
     {
         Start(LineOfFourGame);
         Run("click Play");
@@ -197,7 +196,7 @@ public class GameTests : HostTest
     }
 
     [Fact]
-    public void G9_EveryTwelfthRoundStartsAfterAnAd()
+    public void EveryTwelfthRoundStartsAfterAnAd()
     {
         Start("gameTutorial=1", "gameCount=11");
         Run("click Play");
@@ -214,7 +213,7 @@ public class GameTests : HostTest
     }
 
     [Fact]
-    public void G10_TheBestIsSubmittedOnceTenSecondsIn()
+    public void TheBestIsSubmittedOnceTenSecondsIn()
     {
         Start("bestScore=42", "gameTutorial=1");
         Run("click Play");

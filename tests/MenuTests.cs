@@ -5,12 +5,12 @@ using UnityEngine.Purchasing.Security;
 using Xunit;
 
 /// <summary>
-/// The menu's jobs, M1 to M7 of JOBS.md.
+/// The menu's jobs.
 /// </summary>
 public class MenuTests : HostTest
 {
     [Fact]
-    public void M1_MenuShowsTheStoredState()
+    public void MenuShowsTheStoredState()
     {
         var screen = Start("bestScore=42");
         Assert.Equal(30, Application.targetFrameRate);
@@ -33,7 +33,7 @@ public class MenuTests : HostTest
     }
 
     [Fact]
-    public void M2_PlayOpensTheGame()
+    public void PlayOpensTheGame()
     {
         Start();
         var screen = Run("click Play");
@@ -43,7 +43,7 @@ public class MenuTests : HostTest
     }
 
     [Fact]
-    public void M3_RateOpensTheStorePage()
+    public void RateOpensTheStorePage()
     {
         Start();
         Run("click Rate");
@@ -51,7 +51,7 @@ public class MenuTests : HostTest
     }
 
     [Fact]
-    public void M4_ResetSetsTheBestToZero()
+    public void ResetSetsTheBestToZero()
     {
         Start("bestScore=42");
         Assert.Contains("Best score: \"0000\"", Run("click Reset"));
@@ -59,7 +59,7 @@ public class MenuTests : HostTest
     }
 
     [Fact]
-    public void M5_TutorialSwitchedOffIsSkipped()
+    public void TutorialSwitchedOffIsSkipped()
     {
         Start();
         Assert.Contains("Tutorial: off", Run("click Tutorial"));
@@ -70,7 +70,7 @@ public class MenuTests : HostTest
     }
 
     [Fact]
-    public void M6_SoundMutesAndUnmutesTheMusic()
+    public void SoundMutesAndUnmutesTheMusic()
     {
         Start();
         Assert.Contains("Sound: sound off", Run("click Sound"));
@@ -80,7 +80,7 @@ public class MenuTests : HostTest
     }
 
     [Fact]
-    public void M7_NoAdsIsAnsweredUnpaidUntilAPurchaseCompletes()
+    public void NoAdsIsAnsweredUnpaidUntilAPurchaseCompletes()
     {
         Start();
         var screen = Run("click No ads");
